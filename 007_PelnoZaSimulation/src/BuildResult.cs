@@ -1,0 +1,11 @@
+namespace PelnoZa.Simulation
+{
+    /// <summary>
+    /// Outcome of a construction attempt.
+    /// </summary>
+    public enum BuildResult
+    {
+        Success, AccessDenied, InvalidPose, OutsidePlot, Overlap, Blocked,
+        InsufficientMaterials, CommandConflict, UnknownConstruction, SupportRequired, AlreadyApplied
+    }
+}
