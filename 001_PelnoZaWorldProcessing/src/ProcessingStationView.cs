@@ -85,11 +85,11 @@ namespace PelnoZa.World.Processing
             pile = null;
             // Each failure path sets its own result before returning, so the caller always gets a
             // reason.
-            result = fromInput ? StationResult.NotEnoughInput : StationResult.NotEnoughOutput;
+            result = fromInput ? StationResult.EmptyInput : StationResult.EmptyOutput;
             if (fromInput ? State.InputQuantity == 0 : State.OutputQuantity == 0)
                 return false;
-            // A failed placement search is reported as OutputTooLarge.
-            result = StationResult.OutputTooLarge;
+            // A failed placement search is reported as DestinationFull.
+            result = StationResult.DestinationFull;
             if (!ResourceDropPlacement.TryFind(
                     releaseAnchor.position,
                     releaseAnchor.position,
@@ -106,7 +106,7 @@ namespace PelnoZa.World.Processing
             // moved.
             if (!created.Resource.Matches(expected))
             {
-                result = StationResult.ResourceMismatch;
+                result = StationResult.WrongResource;
             }
             else
             {
@@ -114,9 +114,9 @@ namespace PelnoZa.World.Processing
                     ? State.TryWithdrawInputInto(created.Contents)
                     : State.TryCollectOutputInto(created.Contents);
             }
-            if (result != StationResult.Released)
+            if (result != StationResult.Success)
             {
-                // Any result other than Released destroys the spawned pile, so no empty pile is
+                // Any result other than Success destroys the spawned pile, so no empty pile is
                 // left behind.
                 Destroy(created.gameObject);
                 return false;

@@ -148,7 +148,7 @@ namespace PelnoZa.Gameplay.Resources
 
         public BuildResult Evaluate(BuildPose candidate)
         {
-            if (!candidate.IsValid) return BuildResult.InvalidPlacement;
+            if (!candidate.IsValid) return BuildResult.InvalidPose;
             // Placement must be within 5 units of the player and reachable from the plot's
             // storage. Holding something or towing always counts as out of reach.
             if (interaction.State.IsCarrying || interaction.IsTowing || Vector3.Distance(transform.position, plot.WorldPosition(candidate)) > 5f || !plot.CanUseStorage(transform, candidate)) return BuildResult.OutOfReach;
@@ -189,7 +189,7 @@ namespace PelnoZa.Gameplay.Resources
             if (record == null) return false;
             // The aim point is half the piece height, capped at 1 unit. For example, a 0.2-high
             // floor gives 0.1 and a 3-high wall gives 1.
-            Vector3 point = view.transform.position + Vector3.up * Mathf.Min(1f, record.Definition.Height * 0.5f);
+            Vector3 point = view.transform.position + Vector3.up * Mathf.Min(1f, (float)record.Definition.Height * 0.5f);
             if (Vector3.Distance(transform.position + Vector3.up, point) > 5f) return false;
             Vector3 facing = Vector3.ProjectOnPlane(point - transform.position, Vector3.up);
             // Pieces behind the player are rejected. When the horizontal offset is under 0.1
@@ -220,7 +220,7 @@ namespace PelnoZa.Gameplay.Resources
 
         public BuildResult EvaluateMove(string id, BuildPose candidate)
         {
-            if (!candidate.IsValid) return BuildResult.InvalidPlacement;
+            if (!candidate.IsValid) return BuildResult.InvalidPose;
             ConstructionIdentity view = plot.FindView(id);
             ConstructionRecord record = plot.State.Find(id);
             // Moving requires the same ownership, reach and line-of-sight rules as demolishing,
@@ -256,16 +256,16 @@ namespace PelnoZa.Gameplay.Resources
 
         public void CancelPreview() => StopBuilding();
 
-        private static string Name(BuildPieceKind kind) => kind switch { BuildPieceKind.Door => "Porte", BuildPieceKind.Window => "Fenêtre", BuildPieceKind.Floor => "Sol", BuildPieceKind.Roof => "Toit plat", BuildPieceKind.Table => "Table", _ => "Mur" };
+        private static string Name(BuildPieceKind kind) => kind switch { BuildPieceKind.Doorway => "Porte", BuildPieceKind.Window => "Fenêtre", BuildPieceKind.Floor => "Sol", BuildPieceKind.Roof => "Toit plat", BuildPieceKind.Table => "Table", _ => "Mur" };
 
         private static string Explain(BuildResult result) => result switch
         {
             BuildResult.Success => "Placement valide",
-            BuildResult.InsufficientResources => "Planches insuffisantes dans le coffre local",
-            BuildResult.BoundaryViolation => "Hors parcelle",
-            BuildResult.PrivateOwnership => "Parcelle privée",
-            BuildResult.Occupied => "Emplacement occupé",
-            BuildResult.RequiresSupport => "Support absent ou pièce porteuse requise",
+            BuildResult.InsufficientMaterials => "Planches insuffisantes dans le coffre local",
+            BuildResult.OutsidePlot => "Hors parcelle",
+            BuildResult.AccessDenied => "Parcelle privée",
+            BuildResult.Overlap => "Emplacement occupé",
+            BuildResult.SupportRequired => "Support absent ou pièce porteuse requise",
             _ => "Obstacle, portée ou coffre inaccessible"
         };
 

@@ -634,7 +634,7 @@ namespace PelnoZa.Gameplay.Resources
                 parent);
             // A quantity the pile cannot hold in full fails the whole restore.
             ResourceResult result = pile.Contents.TryAdd(pile.Resource, saved.quantity);
-            if (result != ResourceResult.Succeeded)
+            if (result != ResourceResult.Success)
             {
                 throw new InvalidDataException("Lot sauvegardé impossible à restaurer");
             }

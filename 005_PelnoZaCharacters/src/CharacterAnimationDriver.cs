@@ -21,7 +21,7 @@ namespace PelnoZa.Characters
         private static readonly int Speed = Animator.StringToHash("Speed");
         private static readonly int Carrying = Animator.StringToHash("Carrying");
         private static readonly int ActivityParameter = Animator.StringToHash("Activity");
-        private CharacterActivity Activity => constraint != null ? constraint.Activity : CharacterActivity.Free;
+        private CharacterActivity Activity => constraint != null ? constraint.Activity : CharacterActivity.None;
         private bool externalCarry;
         private bool externalState;
         private bool externalMotion;
@@ -90,7 +90,7 @@ namespace PelnoZa.Characters
                 animator.SetInteger(ActivityParameter, (int)Activity);
                 // The work layer fades in or out at 8 per second, so a full blend takes about
                 // 0.125 s.
-                var weight = Mathf.MoveTowards(animator.GetLayerWeight(activityLayer), Activity == CharacterActivity.Free ? 0 : 1, Time.deltaTime * 8);
+                var weight = Mathf.MoveTowards(animator.GetLayerWeight(activityLayer), Activity == CharacterActivity.None ? 0 : 1, Time.deltaTime * 8);
                 animator.SetLayerWeight(activityLayer, weight);
             }
             ShowTool(harvestTool, Activity == CharacterActivity.Harvest);

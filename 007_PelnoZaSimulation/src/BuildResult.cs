@@ -6,6 +6,6 @@ namespace PelnoZa.Simulation
     public enum BuildResult
     {
         Success, AccessDenied, InvalidPose, OutsidePlot, Overlap, Blocked,
-        InsufficientMaterials, CommandConflict, UnknownConstruction, SupportRequired, AlreadyApplied
+        InsufficientMaterials, CommandConflict, UnknownConstruction, SupportRequired, AlreadyApplied, OutOfReach
     }
 }

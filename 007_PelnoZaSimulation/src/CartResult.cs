@@ -13,6 +13,7 @@ namespace PelnoZa.Simulation
         Empty,
         Full,
         WrongResource,
-        DestinationFull
+        DestinationFull,
+        OutOfRange
     }
 }

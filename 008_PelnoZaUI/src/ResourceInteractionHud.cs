@@ -173,7 +173,7 @@ namespace PelnoZa.UI
                     // The label takes its name from AuthoredCatalog but its cost from Catalog at
                     // the same index, so the two must stay aligned.
                     var button = Button(row, settlement.Plot.AuthoredCatalog.Piece(i).DisplayName + " · " + piece.Cost + " planches", () => building.SelectPiece(index));
-                    button.AddToClassList(piece.Kind == BuildPieceKind.Furniture ? "mobilier" : "structure");
+                    button.AddToClassList(piece.Kind == BuildPieceKind.Table ? "mobilier" : "structure");
                     button.tooltip = piece.Width.ToString("0.##") + " × " + piece.Depth.ToString("0.##") + " m · " + piece.Cost + " planches du coffre";
                 }
                 var turn = new VisualElement(); turn.style.flexDirection = FlexDirection.Row; catalog.Add(turn);

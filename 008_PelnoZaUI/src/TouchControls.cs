@@ -131,11 +131,11 @@ namespace PelnoZa.UI
                 interactPointer = -1;
                 input.SetTouchInteractHeld(false);
             });
-            Button(buttons, "Poser", () => input.QueueTouchCommand(TouchCommand.Place));
-            Button(buttons, "Reprendre / Tourner", () => input.QueueTouchCommand(TouchCommand.PickupRotate));
-            Button(buttons, "Chariot", () => input.QueueTouchCommand(TouchCommand.PickupCart));
+            Button(buttons, "Poser", () => input.QueueTouchCommand(TouchCommand.Drop));
+            Button(buttons, "Reprendre / Tourner", () => input.QueueTouchCommand(TouchCommand.Withdraw));
+            Button(buttons, "Chariot", () => input.QueueTouchCommand(TouchCommand.Cart));
             Button(buttons, "Construire", () => input.QueueTouchCommand(TouchCommand.Build));
-            Button(buttons, "Pièce", () => input.QueueTouchCommand(TouchCommand.Room));
+            Button(buttons, "Pièce", () => input.QueueTouchCommand(TouchCommand.NextPiece));
             // Runs the safe-area layout at once, because Update only recalculates when the screen
             // size changes, and lastWidth/lastHeight start at 0.
             Update();

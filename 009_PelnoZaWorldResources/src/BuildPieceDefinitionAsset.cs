@@ -30,7 +30,7 @@ namespace PelnoZa.World.Resources
             }
             // Furniture must exceed 0.24 by 0.12 by 0.24 in every axis; other kinds skip this size
             // check.
-            if (kind == BuildPieceKind.Furniture &&
+            if (kind == BuildPieceKind.Table &&
                 (dimensions.x <= 0.24f || dimensions.y <= 0.12f || dimensions.z <= 0.24f))
             {
                 throw new InvalidOperationException("Furniture dimensions are too small for its collision geometry.");

@@ -112,7 +112,7 @@ namespace PelnoZa.World.Resources
         public CartResult TryUnhitch(string actorId)
         {
             // Only the owner may unhitch, and only while moving slower than 0.3.
-            if (actorId != State.OwnerId) return CartResult.OwnershipRequired;
+            if (actorId != State.OwnerId) return CartResult.AccessDenied;
             if (body.linearVelocity.magnitude > 0.3f) return CartResult.OutOfRange;
             CartResult result = State.TryUnhitch(actorId);
             if (result == CartResult.Success)
@@ -133,10 +133,10 @@ namespace PelnoZa.World.Resources
 
         public CartResult TryUnload(string actorId)
         {
-            if (actorId != State.OwnerId) return CartResult.OwnershipRequired;
+            if (actorId != State.OwnerId) return CartResult.AccessDenied;
             // Unloading needs the cart unhitched and takes lot 0 first.
             if (State.IsHitched) return CartResult.OutOfRange;
-            if (State.Count == 0) return CartResult.SourceEmpty;
+            if (State.Count == 0) return CartResult.Empty;
             // Any resource not matching the raw prefab is dropped as planks.
             WorldResourcePile prefab = State.GetLot(0).Resource.Id == rawPrefab.Resource.Id ? rawPrefab : plankPrefab;
             // Drop spot is 1.65 to the cart's right and 0.55 below its origin.
@@ -147,7 +147,7 @@ namespace PelnoZa.World.Resources
                     new Vector3(prefab.PlacementRadius, prefab.PlacementHeight * 0.5f, prefab.PlacementRadius),
                     Quaternion.identity, 4, QueryTriggerInteraction.Ignore))
             {
-                return CartResult.BlockedByCargo;
+                return CartResult.DestinationFull;
             }
             // The pile is spawned before the state change so its contents can receive the lot; it
             // is destroyed again if the transfer fails.

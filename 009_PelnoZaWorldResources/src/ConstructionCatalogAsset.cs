@@ -55,7 +55,7 @@ namespace PelnoZa.World.Resources
                 {
                     throw new InvalidOperationException("This local economy supports plank construction only.");
                 }
-                if (definition.Kind == BuildPieceKind.Furniture && pieces[index].Appearance == null)
+                if (definition.Kind == BuildPieceKind.Table && pieces[index].Appearance == null)
                 {
                     throw new InvalidOperationException("Furniture requires an authored appearance.");
                 }

@@ -153,10 +153,10 @@ namespace PelnoZa.World.Resources
                 var pieceSpanX = (float)(rotation % 2 == 0 ? definition.Width : definition.Depth) * .5f;
                 var pieceSpanZ = (float)(rotation % 2 == 0 ? definition.Depth : definition.Width) * .5f;
                 if (Mathf.Abs(x - (float)support.Pose.X) > supportSpanX + pieceSpanX || Mathf.Abs(z - (float)support.Pose.Z) > supportSpanZ + pieceSpanZ) continue;
-                // Wall-type pieces and roofs sit on floors; ceilings sit on wall-type pieces. The
+                // Wall-type pieces and roofs sit on floors; a flat roof also rests on wall-type pieces. The
                 // highest support top wins.
                 var stackable = ((definition.Kind <= BuildPieceKind.Window || definition.Kind == BuildPieceKind.Roof) && support.Definition.Kind == BuildPieceKind.Floor) ||
-                                (definition.Kind == BuildPieceKind.Ceiling && support.Definition.Kind <= BuildPieceKind.Window);
+                                (definition.Kind == BuildPieceKind.Roof && support.Definition.Kind <= BuildPieceKind.Window);
                 if (stackable) bestHeight = Math.Max(bestHeight, support.Pose.Y + support.Definition.Height);
             }
             return new BuildPose(x, z, rotation, bestHeight);
@@ -189,7 +189,7 @@ namespace PelnoZa.World.Resources
             }
             else
                 foreach (var part in Parts(definition)) CreateBox(structure.transform, part.center, part.size);
-            if (definition.Kind == BuildPieceKind.Door)
+            if (definition.Kind == BuildPieceKind.Doorway)
             {
                 var hinge = new GameObject("Charnière").transform;
                 hinge.SetParent(structure.transform, false);
@@ -227,7 +227,7 @@ namespace PelnoZa.World.Resources
             foreach (var part in Parts(definition)) yield return part;
             // Adds the door panel volume for fit tests so a door that has no room to swing is
             // rejected; it matches the panel placed by CreatePiece.
-            if (definition.Kind == BuildPieceKind.Door) yield return new Part(new Vector3(0,(float)definition.Height*.4f,-(float)definition.Depth*.3f),new Vector3((float)definition.Width*.4f,(float)definition.Height*.8f,(float)definition.Depth*.4f));
+            if (definition.Kind == BuildPieceKind.Doorway) yield return new Part(new Vector3(0,(float)definition.Height*.4f,-(float)definition.Depth*.3f),new Vector3((float)definition.Width*.4f,(float)definition.Height*.8f,(float)definition.Depth*.4f));
         }
         private static IEnumerable<Part> Parts(BuildPieceDefinition definition)
         {
@@ -237,7 +237,7 @@ namespace PelnoZa.World.Resources
                 // A roof is a 0.12-thick slab at the top, held up by four posts at ±40% of the
                 // width and ±35% of the depth.
                 foreach(var x in new[]{-w*.4f,w*.4f})foreach(var z in new[]{-d*.35f,d*.35f})yield return new Part(new Vector3(x,(h-.12f)*.5f,z),new Vector3(.12f,h-.12f,.12f));
-            }else if(definition.Kind is BuildPieceKind.Window or BuildPieceKind.Door){
+            }else if(definition.Kind is BuildPieceKind.Window or BuildPieceKind.Doorway){
                 // Doors and windows are two 28%-wide jambs plus a lintel, leaving a 44%-wide
                 // opening; windows also get a sill below the opening.
                 yield return new Part(new Vector3(-w*.36f,h*.5f,0),new Vector3(w*.28f,h,d));

@@ -21,17 +21,17 @@ namespace PelnoZa.World.Resources
 
         public bool TryWithdraw(string actorId, out StorageResult result)
         {
-            result = StorageResult.Absent;
-            if (!State.CanAccess(actorId)) { result = StorageResult.Forbidden; return false; }
-            // An empty store reports Absent, not InvalidQuantity.
+            result = StorageResult.Empty;
+            if (!State.CanAccess(actorId)) { result = StorageResult.AccessDenied; return false; }
+            // An empty store reports Empty, not DestinationFull.
             if (State.Quantity == 0) return false;
-            result = StorageResult.InvalidQuantity;
+            result = StorageResult.DestinationFull;
             if (!ResourceDropPlacement.TryFind(release.position, release.position, pilePrefab.PlacementRadius, pilePrefab.PlacementHeight, 1, out var position)) return false;
             // The pile is spawned first so the withdrawal can fill its inventory; if the
             // simulation refuses, the pile is destroyed.
             var pile = Instantiate(pilePrefab, position, Quaternion.identity, transform.parent);
             result = State.TryWithdraw(actorId, pile.Contents);
-            if (result == StorageResult.Accepted) return true;
+            if (result == StorageResult.Success) return true;
             Destroy(pile.gameObject);
             return false;
         }
@@ -44,7 +44,7 @@ namespace PelnoZa.World.Resources
             if (quantity > 0)
             {
                 var temporary = new Inventory(State.CapacityGrams, 1);
-                if (temporary.TryAdd(State.Resource, quantity) != ResourceResult.Accepted) throw new ArgumentOutOfRangeException(nameof(quantity));
+                if (temporary.TryAdd(State.Resource, quantity) != ResourceResult.Success) throw new ArgumentOutOfRangeException(nameof(quantity));
                 var carry = new CarryState(State.CapacityGrams);
                 carry.TryPickUp(temporary, State.Resource, quantity);
                 storage.TryDeposit(State.OwnerId, carry);

@@ -53,7 +53,7 @@ namespace PelnoZa.World.Resources
             var created = Instantiate(yieldPrefab, position, Quaternion.identity, transform.parent);
             // A prefab whose resource differs from this node's is rejected; each harvest takes at
             // most unitsPerHarvest.
-            if (created.Resource.Id != resource.Definition.Id || reserve.TryHarvestTo(created.Contents, Mathf.Min(unitsPerHarvest, reserve.Remaining)) != ResourceResult.Accepted)
+            if (created.Resource.Id != resource.Definition.Id || reserve.TryHarvestTo(created.Contents, Mathf.Min(unitsPerHarvest, reserve.Remaining)) != ResourceResult.Success)
             {
                 Destroy(created.gameObject);
                 return false;
