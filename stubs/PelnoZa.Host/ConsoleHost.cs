@@ -70,16 +70,13 @@ namespace PelnoZa.Host
                     case "wait": Frames(Seconds(args[1])); break;
                     case "focus": Engine.SetFocus(args[1] == "on" ? true : args[1] == "off" ? false : throw new FormatException()); break;
                     case "hold": Hold(args.Skip(1).SkipLast(1).Select(Control).ToArray(), Seconds(args[^1])); break;
-                    case "press":
-                        var controls = args.Skip(1).Select(Control).ToArray();
-                        Hold(controls.Length > 0 ? controls : throw new FormatException(), 1);
-                        Frame();
-                        break;
+                    case "press": Hold(args.Skip(1).Select(Control).ToArray(), 1); break;
                     case "stick":
                         var stick = args[1] is "left" or "right" ? "<Gamepad>/" + args[1] + "Stick" : throw new FormatException();
                         InputState.Set(stick, new Vector2(Number(args[2]), Number(args[3])));
                         Frames(Seconds(args[4]));
                         InputState.Release(stick);
+                        Frame();
                         break;
                     case "mouse": Mouse(args, false); break;
                     case "drag": Mouse(args, true); break;
@@ -91,7 +88,7 @@ namespace PelnoZa.Host
             }
             catch (Exception exception) when (exception is FormatException or IndexOutOfRangeException or ArgumentOutOfRangeException)
             {
-                output.WriteLine("usage: " + (Usage.FirstOrDefault(u => u.StartsWith(command + " ")) ?? command));
+                output.WriteLine("usage: " + (Usage.FirstOrDefault(u => u.Contains(command + " ")) ?? command));
             }
             catch (Exception exception) { output.WriteLine("error: " + exception.Message); }
             return true;
@@ -103,6 +100,8 @@ namespace PelnoZa.Host
             foreach (var control in controls) InputState.Set(control, 1f);
             Frames(frames);
             foreach (var control in controls) InputState.Release(control);
+            // The release takes one frame, as a real key's does, so a following press is a new one.
+            Frame();
         }
 
         private void Mouse(string[] args, bool orbit)
@@ -200,7 +199,9 @@ namespace PelnoZa.Host
             return text.ToString();
         }
 
-        private static string Show(Vector3 v) => Invariant($"({v.x:0.00}, {v.y:0.00}, {v.z:0.00})");
+        private static string Show(Vector3 v) => "(" + Show(v.x) + ", " + Show(v.y) + ", " + Show(v.z) + ")";
+        /// <summary>Two decimals; a value that rounds to zero shows as 0.00, not -0.00.</summary>
+        private static string Show(float value) => (MathF.Round(value, 2) + 0f).ToString("0.00", CultureInfo.InvariantCulture);
 
         /// <summary>One line per text; a row's buttons and touch areas share a line.</summary>
         private static void Print(VisualElement element, StringBuilder text)

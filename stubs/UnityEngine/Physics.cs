@@ -31,12 +31,10 @@ namespace UnityEngine
         /// <summary>Combined dynamic friction of two contacts; the mode with the higher priority wins (Average &lt; Minimum &lt; Multiply &lt; Maximum).</summary>
         internal static float Friction(PhysicsMaterial a, PhysicsMaterial b)
         {
-            float fa = a != null ? a.dynamicFriction : 0.6f, fb = b != null ? b.dynamicFriction : 0.6f;
-            static int Priority(PhysicsMaterialCombine mode) => mode switch
-            { PhysicsMaterialCombine.Minimum => 1, PhysicsMaterialCombine.Multiply => 2, PhysicsMaterialCombine.Maximum => 3, _ => 0 };
-            var ma = a != null ? a.frictionCombine : 0;
-            var mb = b != null ? b.frictionCombine : 0;
-            return (Priority(ma) >= Priority(mb) ? ma : mb) switch
+            float fa = a?.dynamicFriction ?? 0.6f, fb = b?.dynamicFriction ?? 0.6f;
+            PhysicsMaterialCombine ma = a?.frictionCombine ?? 0, mb = b?.frictionCombine ?? 0;
+            int[] priority = { 0, 2, 1, 3 };
+            return (priority[(int)ma] >= priority[(int)mb] ? ma : mb) switch
             {
                 PhysicsMaterialCombine.Minimum => Mathf.Min(fa, fb),
                 PhysicsMaterialCombine.Multiply => fa * fb,
@@ -107,11 +105,12 @@ namespace UnityEngine
             return Shape.Capsule(middle - Vector3.up * half, middle + Vector3.up * half, r);
         }
 
+        private float Walkable => Mathf.Max(Mathf.Cos(slopeLimit * Mathf.Deg2Rad), 0.05f);
+
         /// <summary>Pushes the capsule out of the obstacles, a few rounds; flags from the contact normals.</summary>
         private CollisionFlags Settle(Shape[] obstacles)
         {
             var flags = CollisionFlags.None;
-            float walkable = Mathf.Max(Mathf.Cos(slopeLimit * Mathf.Deg2Rad), 0.05f);
             for (int round = 0; round < 4; round++)
             {
                 bool pushed = false;
@@ -119,7 +118,7 @@ namespace UnityEngine
                 {
                     if (!Physics.Penetrate(WorldShape(), obstacle, out var normal, out var depth)) continue;
                     // Walkable ground lifts the capsule straight up, so it neither slides down slopes nor off ledges it rides.
-                    transform.position += normal.y >= walkable ? Vector3.up * (depth / normal.y) : normal * depth;
+                    transform.position += normal.y >= Walkable ? Vector3.up * (depth / normal.y) : normal * depth;
                     flags |= normal.y > 0.7f ? CollisionFlags.Below : normal.y < -0.7f ? CollisionFlags.Above : CollisionFlags.Sides;
                     pushed = true;
                 }
@@ -128,10 +127,10 @@ namespace UnityEngine
             return flags;
         }
 
-        private bool Overlaps(Shape[] obstacles) => obstacles.Any(o => Physics.Penetrate(WorldShape(), o, out _, out _));
+        private int Overlapped(Shape[] obstacles) => Array.FindIndex(obstacles, o => Physics.Penetrate(WorldShape(), o, out _, out _));
 
-        /// <summary>Moves down until the capsule touches something (true) or the distance runs out (false, position restored).</summary>
-        private bool SweepDown(Shape[] obstacles, float distance)
+        /// <summary>Moves down until the capsule touches an obstacle (its index) or the distance runs out (-1, position restored).</summary>
+        private int SweepDown(Shape[] obstacles, float distance)
         {
             var origin = transform.position;
             float increment = Mathf.Max(WorldShape().Radius * 0.25f, 1e-3f);
@@ -139,27 +138,32 @@ namespace UnityEngine
             {
                 float lo = done, hi = Mathf.Min(distance, done + increment);
                 transform.position = origin + Vector3.down * hi;
-                if (!Overlaps(obstacles)) continue;
+                int touched = Overlapped(obstacles);
+                if (touched < 0) continue;
                 for (int i = 0; i < 20; i++)
                 {
                     float mid = (lo + hi) * 0.5f;
                     transform.position = origin + Vector3.down * mid;
-                    if (Overlaps(obstacles)) hi = mid; else lo = mid;
+                    int found = Overlapped(obstacles);
+                    if (found >= 0) { hi = mid; touched = found; } else lo = mid;
                 }
                 transform.position = origin + Vector3.down * lo;
-                return true;
+                return touched;
             }
             transform.position = origin;
-            return false;
+            return -1;
         }
 
-        /// <summary>Collide-and-slide in substeps of at most radius/2, stepping over ledges up to stepOffset.</summary>
+        /// <summary>
+        /// Collide-and-slide in substeps of at most radius/2. A capsule blocked sideways steps onto a ledge
+        /// whose edge is at most stepOffset above its feet and whose top is walkable (within slopeLimit).
+        /// </summary>
         public CollisionFlags Move(Vector3 motion)
         {
             if (!enabled || destroyed || !gameObject.activeInHierarchy) return CollisionFlags.None;
             var start = transform.position;
             var shape = WorldShape();
-            var reach = Shape.Capsule(shape.BoundCenter + motion * 0.5f, shape.BoundCenter + motion * 0.5f, shape.BoundRadius + motion.magnitude * 0.5f);
+            var reach = Shape.Capsule(shape.Center + motion * 0.5f, shape.Center + motion * 0.5f, shape.BoundRadius + motion.magnitude * 0.5f);
             var obstacles = Physics.Solids().Where(c => c != this && !c.transform.IsChildOf(transform))
                 .Select(c => c.WorldShape()).Where(s => Physics.BoundsMeet(reach, s)).ToArray();
             int steps = Mathf.Max(1, Mathf.CeilToInt(motion.magnitude / Mathf.Max(shape.Radius * 0.5f, 1e-3f)));
@@ -169,17 +173,29 @@ namespace UnityEngine
             for (int step = 0; step < steps; step++)
             {
                 var before = transform.position;
+                float feet = WorldShape().A.y - shape.Radius;
                 transform.position += delta;
                 var moved = Settle(obstacles);
-                if ((moved & CollisionFlags.Sides) != 0 && stepOffset > 0f && across.sqrMagnitude > 1e-12f)
+                if ((moved & CollisionFlags.Sides) != 0 && stepOffset > 0f && across.sqrMagnitude > 1e-10f)
                 {
-                    // Blocked sideways: try climbing over it, up by stepOffset, across, then sweeping back down onto it.
+                    // Try climbing: up by stepOffset, across, then down until something is touched.
                     var blocked = transform.position;
                     transform.position = before + Vector3.up * stepOffset;
-                    bool clear = !Overlaps(obstacles);
+                    bool clear = Overlapped(obstacles) < 0;
                     transform.position += across;
-                    bool landed = clear && !Overlaps(obstacles) && SweepDown(obstacles, stepOffset + Mathf.Max(0f, -delta.y));
-                    if (landed && Vector3.Dot(transform.position - blocked, across) > 1e-4f * across.magnitude) moved = CollisionFlags.Below;
+                    int support = clear && Overlapped(obstacles) < 0 ? SweepDown(obstacles, stepOffset + Mathf.Max(0f, -delta.y)) : -1;
+                    bool stepped = false;
+                    if (support >= 0)
+                    {
+                        var body = WorldShape();
+                        var ledge = obstacles[support];
+                        var contact = ledge.Closest(Physics.NearestOnSegment(body.A, body.B, ledge.Closest));
+                        var probe = contact + across * (0.02f / across.magnitude) + Vector3.up * 0.05f;
+                        var surface = (probe - ledge.Closest(probe)).normalized;
+                        stepped = contact.y <= feet + stepOffset + 1e-3f && surface.y >= Walkable
+                            && Vector3.Dot(transform.position - blocked, across) > 1e-4f * across.magnitude;
+                    }
+                    if (stepped) moved = CollisionFlags.Below;
                     else transform.position = blocked;
                 }
                 flags |= moved;
@@ -285,7 +301,6 @@ namespace UnityEngine
         public static Shape Box(Vector3 center, Quaternion rotation, Vector3 half) => new(true, center, rotation, half, center, center, 0f);
         public static Shape Capsule(Vector3 a, Vector3 b, float radius) => new(false, (a + b) * 0.5f, Quaternion.identity, Vector3.zero, a, b, radius);
 
-        public Vector3 BoundCenter => Center;
         public float BoundRadius => IsBox ? Half.magnitude : (B - A).magnitude * 0.5f + Radius;
         public Vector3 Axis(int i) => Rotation * (i == 0 ? Vector3.right : i == 1 ? Vector3.up : Vector3.forward);
         /// <summary>Half the length of the box's projection on a unit axis.</summary>
@@ -337,7 +352,7 @@ namespace UnityEngine
             Engine.Active<Collider>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
                 && !(c.isTrigger && query == QueryTriggerInteraction.Ignore));
         internal static bool BoundsMeet(in Shape a, in Shape b) =>
-            (a.BoundCenter - b.BoundCenter).magnitude < a.BoundRadius + b.BoundRadius + Eps;
+            (a.Center - b.Center).magnitude < a.BoundRadius + b.BoundRadius + Eps;
 
         // ---- Rays ----
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
@@ -524,7 +539,7 @@ namespace UnityEngine
         }
 
         /// <summary>The point of segment a–b nearest to a convex set given by its closest-point function.</summary>
-        private static Vector3 NearestOnSegment(Vector3 a, Vector3 b, Func<Vector3, Vector3> closest)
+        internal static Vector3 NearestOnSegment(Vector3 a, Vector3 b, Func<Vector3, Vector3> closest)
         {
             if ((b - a).sqrMagnitude < 1e-12f) return a;
             float t = ArgMin(s => { var x = Vector3.Lerp(a, b, s); return (x - closest(x)).magnitude; }, 0f, 1f);
