@@ -96,7 +96,9 @@ namespace PelnoZa.Gameplay.Resources
         {
             Vector3 from = transform.position + Vector3.up * .7f;
             return FindObjectsByType<ResourceTarget>(FindObjectsSortMode.None)
-                .Where(target => target.IsAvailable && target != carriedPile && !(target is CartView && IsTowing))
+                // Full hands can neither pick up nor harvest, so piles and trees are passed over then.
+                .Where(target => target.IsAvailable && !(target is CartView && IsTowing) &&
+                    !(State.IsCarrying && (target is WorldResourcePile || target is ResourceNodeView)))
                 .Select(target => (target, distance: Vector3.Distance(from, target.InteractionPosition)))
                 .Where(pair => pair.distance <= reach)
                 .OrderBy(pair => pair.distance)
