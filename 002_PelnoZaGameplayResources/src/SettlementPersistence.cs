@@ -294,7 +294,8 @@ namespace PelnoZa.Gameplay.Resources
             {
                 snapshot = Read(readPath);
             }
-            catch (Exception exception) when (exception is IOException || exception is ArgumentException)
+            // InvalidDataException, Read's refusal of a damaged file, is not an IOException.
+            catch (Exception exception) when (exception is IOException || exception is InvalidDataException || exception is ArgumentException)
             {
                 if (!File.Exists(readPath + ".bak"))
                 {
