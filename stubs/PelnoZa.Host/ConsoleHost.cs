@@ -189,8 +189,8 @@ namespace PelnoZa.Host
             {
                 var here = player.transform.position;
                 var near = Engine.GameObjects
-                    .Where(go => go.activeInHierarchy && (go.transform.parent == null || go.transform.parent.parent == null))
-                    .Where(go => go.GetComponent<Collider>() != null || go.GetComponent<MonoBehaviour>() != null)
+                    // Objects that carry a script, at any depth: what a player can act on, not its parts.
+                    .Where(go => go.activeInHierarchy && go.GetComponent<MonoBehaviour>() != null)
                     .Where(go => !go.transform.IsChildOf(player.transform) && !player.transform.IsChildOf(go.transform))
                     .Select(go => (go.name, distance: Vector3.Distance(go.transform.position, here)))
                     .Where(n => n.distance <= 6f).OrderBy(n => n.distance).Take(12).ToArray();
