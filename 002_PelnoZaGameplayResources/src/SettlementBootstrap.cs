@@ -59,8 +59,7 @@ namespace PelnoZa.Gameplay.Resources
             Sawmill(recipe, rawPile, plankPile, wood);
             Storage = Chest(planks, plankPile, wood);
             Plot = BuildingPlot(planks, wood);
-            Cart = CartView.Create(transform, rawPile, plankPile, wood, CartView.InitialPosition, new GameObject("Apparence du chariot"));
-            Cart.Appearance.transform.SetParent(templates.transform, false);
+            Cart = CartView.Create(transform, rawPile, plankPile, wood, CartView.InitialPosition, Part("Apparence du chariot", templates.transform, Vector3.zero));
             Cart.gameObject.SetActive(true);
             PlayerResourceInteraction player = Player(out LocalPlayerInput input);
 
@@ -118,7 +117,6 @@ namespace PelnoZa.Gameplay.Resources
         private void Tree(Vector3 position, ResourceDefinitionAsset raw, WorldResourcePile rawPile, Material wood, Material foliage)
         {
             GameObject tree = Part("Arbre", transform, position, false);
-            tree.transform.position = position;
             var trunk = tree.AddComponent<BoxCollider>();
             trunk.center = new Vector3(0f, 1.5f, 0f);
             trunk.size = new Vector3(.6f, 3f, .6f);

@@ -68,8 +68,8 @@ namespace UnityEngine
             var go = target as GameObject ?? (target as Component)?.gameObject;
             if (go != null) go.transform.root.gameObject.sceneData = SceneData.Persistent;
         }
-        public static T FindAnyObjectByType<T>() where T : Object => Engine.Find<T>().FirstOrDefault();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Engine.Find<T>().ToArray();
+        public static T FindAnyObjectByType<T>() where T : Object => Engine.Active<T>().FirstOrDefault();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Engine.Active<T>();
     }
 
     public class ScriptableObject : Object
