@@ -96,8 +96,8 @@ namespace PelnoZa.Gameplay.Resources
         {
             Vector3 from = transform.position + Vector3.up * .7f;
             return FindObjectsByType<ResourceTarget>(FindObjectsSortMode.None)
-                // Full hands can neither pick up nor harvest, so piles and trees are passed over then.
-                .Where(target => target.IsAvailable && !(target is CartView && IsTowing) &&
+                // Full hands can neither pick up nor harvest, so piles and trees are passed over then, and piles while towing.
+                .Where(target => target.IsAvailable && !((target is CartView || target is WorldResourcePile) && IsTowing) &&
                     !(State.IsCarrying && (target is WorldResourcePile || target is ResourceNodeView)))
                 .Select(target => (target, distance: Vector3.Distance(from, target.InteractionPosition)))
                 .Where(pair => pair.distance <= reach)

@@ -84,6 +84,19 @@ namespace PelnoZa.Tests
         }
 
         [Fact]
+        public void TowingPlayerPassesPilesOverSoTheSettlementStillSaves()
+        {
+            // Harvest, hitch with free hands, tow back beside the pile.
+            Play("hold a 1.3\nhold e 1.8\nhold d 2.73\nhold s 0.6\npress c\nhold w 0.6\nhold a 4.2");
+            string screen = Play("press e\npress f5");
+            Assert.True(Player.IsTowing);
+            Assert.False(Player.State.IsCarrying);
+            Assert.Single(GroundPiles);
+            Assert.Contains("C — Dételer le chariot à l’arrêt", screen);
+            Assert.Contains("Sauvegarde locale enregistrée", screen);
+        }
+
+        [Fact]
         public void FullCartRefusesTheCarriedStack()
         {
             // The whole world's wood: three lots aboard and one in the hands, beside the cart.
