@@ -22,8 +22,6 @@ namespace PelnoZa.Tests
         private static CartView Cart => Find<CartView>();
         private static SettlementPersistence Persistence => Find<SettlementPersistence>();
         private string SaveFile(int version) => Path.Combine(DataPath, "PelnoZa", "settlement-v" + version + ".json");
-        private static WorldResourcePile[] GroundPiles =>
-            Object.FindObjectsByType<WorldResourcePile>(FindObjectsSortMode.None).Where(pile => !pile.IsCarried).ToArray();
         private static int[] Remaining =>
             Object.FindObjectsByType<ResourceNodeView>(FindObjectsSortMode.None).OrderBy(node => node.StableId).Select(node => node.Remaining).ToArray();
 

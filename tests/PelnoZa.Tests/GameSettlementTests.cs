@@ -16,7 +16,6 @@ namespace PelnoZa.Tests
         private static Vector3 PlayerPosition => Player.transform.position;
         private static LocalStorageView Chest => Find<LocalStorageView>();
         private static ProcessingStationView Sawmill => Find<ProcessingStationView>();
-        private static WorldResourcePile[] Piles => Object.FindObjectsByType<WorldResourcePile>(FindObjectsSortMode.None).Where(p => p.IsAvailable).ToArray();
 
         [Fact]
         public void StartBuildsTheSettlementAndShowsTheHud()
@@ -68,13 +67,13 @@ namespace PelnoZa.Tests
             Play("hold a 1.3");
             InputState.Set("<Keyboard>/e", 1f);
             Assert.Contains("[####", Play("wait 0.7"));
-            Assert.Empty(Piles);
+            Assert.Empty(GroundPiles);
             Assert.Equal(3, tree.Remaining);
             Play("wait 0.9");
             InputState.Release("<Keyboard>/e");
             Assert.Equal(0, tree.Remaining);
             Assert.False(tree.transform.Find("Silhouette").gameObject.activeSelf);
-            Assert.Equal(3, Assert.Single(Piles).Quantity);
+            Assert.Equal(3, Assert.Single(GroundPiles).Quantity);
         }
 
         [Fact]
@@ -88,7 +87,7 @@ namespace PelnoZa.Tests
             Assert.InRange(PlayerPosition.x - x, 1.4f, 1.9f);
             Play("press f");
             Assert.False(Player.State.IsCarrying);
-            WorldResourcePile dropped = Assert.Single(Piles);
+            WorldResourcePile dropped = Assert.Single(GroundPiles);
             Assert.True(dropped.transform.position.x > PlayerPosition.x + .8f);
             Play("press e\nhold w 2");
             string screen = Play("press f");
@@ -101,7 +100,7 @@ namespace PelnoZa.Tests
         {
             Play(HarvestAndCarry + "\nhold d 3.6\npress e\npress r");
             Assert.Equal(0, Sawmill.State.InputQuantity);
-            Assert.Equal(3, Assert.Single(Piles).Quantity);
+            Assert.Equal(3, Assert.Single(GroundPiles).Quantity);
             string sawing = Play("press e\npress e\npress e\nwait 2");
             Assert.True(Sawmill.State.IsProcessing);
             Assert.Contains("Sciage en cours", sawing);
@@ -121,7 +120,7 @@ namespace PelnoZa.Tests
             Assert.False(Player.State.IsCarrying);
             Assert.Contains("Planches sorties du coffre", Play("press r"));
             Assert.Equal(0, Chest.State.Quantity);
-            Assert.Equal(6, Assert.Single(Piles).Quantity);
+            Assert.Equal(6, Assert.Single(GroundPiles).Quantity);
         }
 
         [Fact]

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using PelnoZa.Gameplay.Resources;
 using PelnoZa.Host;
+using PelnoZa.World.Resources;
 using UnityEngine;
 using Xunit;
 
@@ -36,6 +38,8 @@ namespace PelnoZa.Tests
 
         protected static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
         protected static PlayerResourceInteraction Player => Find<PlayerResourceInteraction>();
+        protected static WorldResourcePile[] GroundPiles =>
+            UnityEngine.Object.FindObjectsByType<WorldResourcePile>(FindObjectsSortMode.None).Where(pile => !pile.IsCarried).ToArray();
 
         /// <summary>From the spawn: to the first tree, harvest it and pick up the raw wood.</summary>
         protected const string HarvestAndCarry = "hold a 1.3\nhold e 1.8\npress e";
