@@ -175,7 +175,8 @@ namespace PelnoZa.Host
             var text = new StringBuilder();
             text.AppendLine(Invariant($"-- frame {Time.frameCount}, {Time.time:0.00} s, scene {SceneManager.GetActiveScene().name} --"));
             foreach (var document in Documents()) Print(document.rootVisualElement, text);
-            foreach (var character in Engine.Active<CharacterController>())
+            var characters = Engine.Active<CharacterController>();
+            foreach (var character in characters)
                 text.AppendLine(Invariant($"{character.name} at {Show(character.transform.position)} yaw {character.transform.eulerAngles.y:0}°"));
             if (UnityEngine.Camera.main is { } camera)
             {
@@ -185,7 +186,7 @@ namespace PelnoZa.Host
             foreach (var animator in Engine.Active<Animator>().Where(a => a.isActiveAndEnabled))
                 text.AppendLine("animator " + animator.name + ": " + string.Join(" ", animator.Parameters.Select(p => Invariant($"{p.name}={p.value:0.##}")))
                     + " | layers " + string.Join(" ", animator.Layers.Select(l => Invariant($"{l.name}={l.weight:0.##}"))));
-            if (Engine.Active<CharacterController>().FirstOrDefault() is { } player)
+            if (characters.FirstOrDefault() is { } player)
             {
                 var here = player.transform.position;
                 var near = Engine.GameObjects
