@@ -300,11 +300,7 @@ namespace UnityEngine.UIElements
         public string title { get; set; } = "";
     }
 
-    public class PanelSettings : ScriptableObject
-    {
-        /// <summary>The panel's size in its own units, to which the screen is scaled.</summary>
-        [SerializeField] internal int referenceWidth = 1200, referenceHeight = 800;
-    }
+    public class PanelSettings : ScriptableObject { }
 
     public sealed class UIDocument : MonoBehaviour
     {
