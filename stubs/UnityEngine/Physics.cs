@@ -270,8 +270,8 @@ namespace UnityEngine
                 foreach (var box in mine)
                     foreach (var other in others)
                     {
-                        var shape = other.WorldShape();
-                        if (!Physics.BoundsMeet(box.WorldShape(), shape) || !Physics.Penetrate(box.WorldShape(), shape, out var normal, out var depth)) continue;
+                        Shape own = box.WorldShape(), shape = other.WorldShape();
+                        if (!Physics.BoundsMeet(own, shape) || !Physics.Penetrate(own, shape, out var normal, out var depth)) continue;
                         var push = Free(normal * depth, 2);
                         if (push.sqrMagnitude < 1e-12f) continue;
                         transform.position += push;
