@@ -181,7 +181,7 @@ namespace PelnoZa.Simulation
                     return Storage.TryDeposit(PlotOwner, actor.Hands) == StorageResult.Success ? "OK" : "Dépôt impossible";
                 case CoopAction.Drop:
                     if (!actor.Hands.IsCarrying) return "Mains libres";
-                    if (piles.Count >= 64) return "Trop de lots dans le prototype";
+                    if (piles.Count(p => !p.Contents.IsEmpty) >= 64) return "Trop de lots dans le prototype";
                     // Drops one unit ahead on Z, unlike a disconnect, which drops at the actor's
                     // position.
                     Release(actor, actor.X, actor.Z + 1);

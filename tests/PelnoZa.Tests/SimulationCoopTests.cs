@@ -100,6 +100,14 @@ public class SimulationCoopWorkshopTests
         pile = Assert.Single(w.Capture().piles!);
         Assert.Equal(("drop.4", 12.0, -27.5, 3), (pile.id, pile.x, pile.z, pile.quantity));
         Assert.Equal(6_000, w.Capture().mass);
+
+        // Emptied piles do not count towards the 64-pile limit, so take and drop go on working.
+        w.Connect(1);
+        for (int i = 4; i < 70; i++)
+        {
+            Assert.Equal(Ok, Run(w, 1, Cmd(2 * i + 5, Take, "drop." + i)));
+            Assert.Equal(Ok, Run(w, 1, Cmd(2 * i + 6, Drop)));
+        }
     }
 
     [Theory]
