@@ -17,6 +17,7 @@ namespace PelnoZa.UI
         private int lookPointer = -1;
         private int lastWidth;
         private int lastHeight;
+        private Rect lastArea;
         private Vector2 lastLook;
 
         public static bool Requested => Application.isMobilePlatform || Touchscreen.current != null
@@ -123,9 +124,9 @@ namespace PelnoZa.UI
                 input.SetTouchInteractHeld(false);
                 interactPointer = -1;
             });
-            // Cancel clears the held state but leaves interactPointer set; it is cleared only by
-            // pointer up or capture loss.
-            interact.RegisterCallback<PointerCancelEvent>(_ => input.SetTouchInteractHeld(false));
+            // Cancel, like capture loss, clears the held state and interactPointer, so a cancelled
+            // touch does not block later presses.
+            interact.RegisterCallback<PointerCancelEvent>(_ => { interactPointer = -1; input.SetTouchInteractHeld(false); });
             interact.RegisterCallback<PointerCaptureOutEvent>(_ =>
             {
                 interactPointer = -1;
@@ -137,7 +138,7 @@ namespace PelnoZa.UI
             Button(buttons, "Construire", () => input.QueueTouchCommand(TouchCommand.Build));
             Button(buttons, "Pièce", () => input.QueueTouchCommand(TouchCommand.NextPiece));
             // Runs the safe-area layout at once, because Update only recalculates when the screen
-            // size changes, and lastWidth/lastHeight start at 0.
+            // size or safe area changes, and lastWidth/lastHeight start at 0.
             Update();
         }
         private static void Round(VisualElement element, int radius) => element.style.borderTopLeftRadius
@@ -153,8 +154,8 @@ namespace PelnoZa.UI
         private void Update()
         {
             // safe is null when controls were not built, so Update does nothing then.
-            if (safe == null || (lastWidth == Screen.width && lastHeight == Screen.height)) return;
-            lastWidth = Screen.width; lastHeight = Screen.height;
+            if (safe == null || (lastWidth == Screen.width && lastHeight == Screen.height && lastArea == Screen.safeArea)) return;
+            lastWidth = Screen.width; lastHeight = Screen.height; lastArea = Screen.safeArea;
             // The panel is assumed to use a 1280-wide reference, so screen pixels are scaled to
             // panel units; on a 2560-wide screen a 40 px notch inset becomes 20 units. Max(1, …)
             // avoids dividing by zero before the screen has a size.

@@ -145,7 +145,8 @@ namespace PelnoZa.Tests
             Assert.Contains("(touch-joystick)", Play("screen"));
             Play("touch touch-joystick down 24 80\nwait 1.3\ntouch touch-joystick up 24 80");
             Assert.InRange(PlayerPosition.x, -3.6f, -2.8f);
-            Play("touch Action down 0 0\nwait 1.7\ntouch Action up 0 0\ntouch Action down 0 0\ntouch Action up 0 0");
+            // A touch the system cancels leaves the button working.
+            Play("touch Action down 0 0\ntouch Action cancel 0 0\ntouch Action down 0 0\nwait 1.7\ntouch Action up 0 0\ntouch Action down 0 0\ntouch Action up 0 0");
             Assert.True(Player.State.IsCarrying);
             Play("click Poser");
             Assert.False(Player.State.IsCarrying);
