@@ -36,7 +36,7 @@ namespace PelnoZa.Camera
         private float currentDistance, zoomVelocity;
 
         public void Configure(Transform followTarget, PlayerCommandSource source)
-        { target = followTarget; commands = source; }
+        { target = followTarget; commands = source; enabled = true; }
 
         private void Awake()
         {
@@ -49,7 +49,8 @@ namespace PelnoZa.Camera
         }
         private void OnEnable()
         {
-            // With no target the component was disabled in Awake, and LateUpdate never runs.
+            // With no target the component was disabled in Awake, and LateUpdate never runs until
+            // Configure enables it again.
             if (target == null) return;
             pivot = target.position + targetOffset;
             currentDistance = distance;

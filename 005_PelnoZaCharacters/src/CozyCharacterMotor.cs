@@ -27,7 +27,7 @@ namespace PelnoZa.Characters
         private Vector3 horizontalVelocity;
         private float verticalVelocity;
 
-        public void Configure(PlayerCommandSource source, Transform reference) { commands = source; movementReference = reference; }
+        public void Configure(PlayerCommandSource source, Transform reference) { commands = source; movementReference = reference; enabled = true; }
         public void ConfigureConstraint(LocomotionConstraint constraint) { locomotionConstraint = constraint; }
 
         private void Awake()

@@ -1,5 +1,7 @@
 using System.Linq;
 using PelnoZa.Camera;
+using PelnoZa.Characters;
+using PelnoZa.Gameplay;
 using PelnoZa.Gameplay.Resources;
 using PelnoZa.UI;
 using PelnoZa.World.Processing;
@@ -51,6 +53,17 @@ namespace PelnoZa.Tests
             float distance = Vector3.Distance(camera.position, PlayerPosition + Vector3.up * 1.45f);
             Play("scroll -100\nwait 1");
             Assert.True(Vector3.Distance(camera.position, PlayerPosition + Vector3.up * 1.45f) > distance + 1f);
+
+            // A camera and a motor added at runtime, then configured, follow and walk too.
+            var input = Player.GetComponent<LocalPlayerInput>();
+            var late = new GameObject("Caméra").AddComponent<ExplorationCamera>();
+            late.Configure(Player.transform, input);
+            var walker = new GameObject("Marcheur").AddComponent<CozyCharacterMotor>();
+            walker.Configure(input, late.transform);
+            UnityEngine.Debug.Errors.Clear(); // each Awake reported its missing setup
+            Play("hold w 0.5");
+            Assert.InRange(Vector3.Distance(late.transform.position, PlayerPosition + Vector3.up * 1.45f), 5.5f, 6.5f);
+            Assert.True(walker.transform.position.magnitude > .5f);
         }
 
         [Fact]
