@@ -70,7 +70,7 @@ namespace PelnoZa.Multiplayer
                 sequence = workshop.Capture().actors.First(snapshot => snapshot.peer == peer).lastSequence;
                 answer = "Connecté au serveur local";
             }
-            catch (Exception exception) when (exception is IOException || exception is ArgumentException || exception is InvalidOperationException)
+            catch (Exception exception) when (exception is IOException || exception is InvalidDataException || exception is ArgumentException || exception is InvalidOperationException)
             {
                 store?.Dispose();
                 store = null;

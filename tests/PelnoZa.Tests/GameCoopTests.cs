@@ -30,6 +30,12 @@ namespace PelnoZa.Tests
             Assert.Contains("Coffre : 0/6 planches · Pièces : wall.planks", restored);
             Assert.Contains("Lots : stock.b × 3", restored);
             Assert.Contains("Réponse : Construction refusée : InsufficientMaterials", Play("press b\npress e"));
+
+            // A damaged checkpoint is refused on the next start, and the scene says so.
+            Host.Boot();
+            File.WriteAllText(SavePath, File.ReadAllText(SavePath).Replace("\\\"owner\\\":1", "\\\"owner\\\":2"));
+            Host.Frame();
+            Assert.Contains("Serveur coopératif indisponible : Cooperative checkpoint is incomplete", Play("click Coopération locale\nwait 0.1"));
         }
 
         [Fact]
