@@ -354,18 +354,18 @@ namespace PelnoZa.Gameplay.Resources
 
                 foreach (ConstructionRecord record in restoredSite.Records)
                 {
-                    GameObject prefab = plot.CreatePiece(record.Definition, record.Pose);
-                    prefab.transform.SetParent(staged.transform, true);
-                    prefab.name = "Construction " + record.Id;
-                    prefab.GetComponent<ConstructionIdentity>().Configure(record.Id);
-                    var candidateDoor = prefab.GetComponent<ConstructionDoor>();
+                    GameObject piece = plot.CreatePiece(record.Definition, record.Pose);
+                    piece.transform.SetParent(staged.transform, true);
+                    piece.name = "Construction " + record.Id;
+                    piece.GetComponent<ConstructionIdentity>().Configure(record.Id);
+                    var candidateDoor = piece.GetComponent<ConstructionDoor>();
                     if (candidateDoor != null)
                     {
                         // Single() expects exactly one saved wall entry for each restored record
                         // id.
                         candidateDoor.RestoreOpen(snapshot.walls.Single(saved => saved.id == record.Id).doorOpen);
                     }
-                    prefab.SetActive(true);
+                    piece.SetActive(true);
                 }
                 candidate = CartView.Create(
                     staged.transform,

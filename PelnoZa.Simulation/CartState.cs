@@ -13,7 +13,7 @@ public sealed class CartState
     public string? HaulerId { get; private set; }
     public bool IsHitched => HaulerId is not null;
     public int Count => lots.Count;
-    public long MassGrams { get { long n = 0; foreach (var i in lots) n += i.MassGrams; return n; } }
+    public long MassGrams { get { long total = 0; foreach (var lot in lots) total += lot.MassGrams; return total; } }
 
     public CartState(string ownerId, ResourceDefinition[] allowedResources)
     {

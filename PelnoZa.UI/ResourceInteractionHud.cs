@@ -107,8 +107,8 @@ namespace PelnoZa.UI
             var left = new VisualElement();
             left.style.position = Position.Absolute;
             left.style.left = 18;
-            // Raised to 210 when touch controls are requested, presumably to sit above them;
-            // otherwise 18 from the bottom.
+            // Raised to 210 when touch controls are requested, so it sits above them; otherwise 18
+            // from the bottom.
             left.style.bottom = TouchControls.Requested ? 210 : 18;
             left.style.width = Length.Percent(48);
             left.style.maxWidth = 580;
@@ -130,19 +130,19 @@ namespace PelnoZa.UI
             topRight.style.right = 18;
             topRight.pickingMode = PickingMode.Ignore;
             root.Add(topRight);
-            var sky = Panel(topRight);
-            construction = Text(sky);
+            var topPanel = Panel(topRight);
+            construction = Text(topPanel);
             var actions = new VisualElement();
             actions.style.flexDirection = FlexDirection.Row;
             actions.style.flexWrap = Wrap.Wrap;
-            sky.Add(actions);
+            topPanel.Add(actions);
             Button(actions, "Construction · B", () => building.ToggleBuildMode());
             Button(actions, "Sauvegarder · F5", () => persistence.Save());
             Button(actions, "Charger · F9", () => persistence.Load());
             Button(actions, "Coopération locale", () => SceneManager.LoadScene("PelnoZa_CoopPrototype"));
-            saveStatus = Text(sky, "", 13);
+            saveStatus = Text(topPanel, "", 13);
             catalog = new VisualElement();
-            sky.Add(catalog);
+            topPanel.Add(catalog);
         }
 
         private void Update()
@@ -176,14 +176,14 @@ namespace PelnoZa.UI
                     button.AddToClassList(piece.Kind == BuildPieceKind.Table ? "mobilier" : "structure");
                     button.tooltip = piece.Width.ToString("0.##") + " × " + piece.Depth.ToString("0.##") + " m · " + piece.Cost + " planches du coffre";
                 }
-                var turn = new VisualElement(); turn.style.flexDirection = FlexDirection.Row; catalog.Add(turn);
-                Button(turn, "Tourner", () => building.RotatePreview());
-                Button(turn, "Grille", () => building.ToggleGrid());
-                Button(turn, "Ancrages", () => building.ToggleAnchors());
+                var tools = new VisualElement(); tools.style.flexDirection = FlexDirection.Row; catalog.Add(tools);
+                Button(tools, "Tourner", () => building.RotatePreview());
+                Button(tools, "Grille", () => building.ToggleGrid());
+                Button(tools, "Ancrages", () => building.ToggleAnchors());
                 // Shows the outcome of the placement for 3 seconds, taking priority over the
                 // player's own feedback.
-                Button(turn, "Placer", () => { building.ConfirmPreview(); message = building.Feedback; messageUntil = Time.unscaledTime + 3f; });
-                Button(turn, "Annuler", () => building.CancelPreview());
+                Button(tools, "Placer", () => { building.ConfirmPreview(); message = building.Feedback; messageUntil = Time.unscaledTime + 3f; });
+                Button(tools, "Annuler", () => building.CancelPreview());
             }
             // Skips the per-frame refresh on any frame where wiring has not completed yet.
             if (building == null || persistence == null) return;

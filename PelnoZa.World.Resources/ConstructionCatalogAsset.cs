@@ -61,7 +61,7 @@ namespace PelnoZa.World.Resources
                 }
                 definitions[index] = definition;
             }
-            // Preserve the already-saved pilot enum slot while every new piece becomes catalog data.
+            // Version 1 saves hold walls with no piece id, which load as the first piece, so the wall stays first.
             if (definitions[0].Id != "wall.planks" || definitions[0].Kind != BuildPieceKind.Wall)
             {
                 throw new InvalidOperationException("Keep the legacy wall first for save migration.");

@@ -40,13 +40,13 @@ namespace PelnoZa.World.Resources
             if (catalog == null) throw new ArgumentNullException(nameof(catalog));
             // Definitions are built before any state is assigned, so a throwing catalog leaves the
             // view unconfigured rather than half set.
-            var catalogValue = catalog.CreateDefinitions(storage.State.Resource);
+            var definitions = catalog.CreateDefinitions(storage.State.Resource);
             // The site is created with 5 by 5 passed as its size arguments.
             State = new ConstructionSite(ownerId, 5, 5);
             Storage = storage;
             WallMaterial = material;
             AuthoredCatalog = catalog;
-            Catalog = catalogValue;
+            Catalog = definitions;
         }
         /// <summary>
         /// Poses are in plot-local space; the plot's own transform places and turns them in the
