@@ -123,7 +123,7 @@ namespace PelnoZa.Multiplayer
             var half = new Vector3((float)(across ? definition.Depth : definition.Width), (float)definition.Height, (float)(across ? definition.Width : definition.Depth)) * .5f - Vector3.one * .01f;
             // Lifted clear of the ground's top face, so the ground itself never counts.
             var center = new Vector3((float)CoopWorkshop.PlotX + x, half.y + .02f, (float)CoopWorkshop.PlotZ + z);
-            bool clear = !Physics.CheckBox(center, half, Quaternion.identity, ~0, QueryTriggerInteraction.Ignore);
+            bool clear = !Physics.CheckBox(center, half, Quaternion.identity, Physics.AllLayers, QueryTriggerInteraction.Ignore);
             Send(new CoopCommand { action = CoopAction.Place, target = definition.Id, x = x, z = z, rotation = quarterTurns }, clear);
         }
 

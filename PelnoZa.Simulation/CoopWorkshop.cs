@@ -283,11 +283,11 @@ namespace PelnoZa.Simulation
                 if (pile.id.StartsWith("drop.") && int.TryParse(pile.id.Substring(5), out int number))
                     restored.nextPile = Math.Max(restored.nextPile, number);
             }
-            foreach (CoopSavedActor saved_actor in saved.actors)
+            foreach (CoopSavedActor savedActor in saved.actors)
             {
-                CoopActorSnapshot actor = saved_actor?.actor;
-                if (actor == null || restored.actors.ContainsKey(actor.peer) || saved_actor.receipts == null ||
-                    saved_actor.receipts.Length > 512)
+                CoopActorSnapshot actor = savedActor?.actor;
+                if (actor == null || restored.actors.ContainsKey(actor.peer) || savedActor.receipts == null ||
+                    savedActor.receipts.Length > 512)
                     throw new ArgumentException("Invalid saved actor.");
                 var created = new Actor(actor.peer, actor.canBuild, actor.x, actor.z);
                 restored.actors.Add(actor.peer, created);
@@ -303,16 +303,16 @@ namespace PelnoZa.Simulation
                 }
                 else if (actor.carried < 0)
                     throw new ArgumentException("Invalid saved hands.");
-                foreach (CoopSavedReceipt saved_receipt in saved_actor.receipts)
+                foreach (CoopSavedReceipt savedReceipt in savedActor.receipts)
                 {
-                    CoopCommand command = saved_receipt?.command;
+                    CoopCommand command = savedReceipt?.command;
                     if (command == null || command.sequence <= 0 || command.sequence > 1000000 ||
                         !Enum.IsDefined(typeof(CoopAction), command.action) || command.target?.Length > 64 ||
-                        !Finite(command.x) || !Finite(command.z) || string.IsNullOrEmpty(saved_receipt.result) ||
-                        saved_receipt.result.Length > 256 || created.Receipts.ContainsKey(command.sequence))
+                        !Finite(command.x) || !Finite(command.z) || string.IsNullOrEmpty(savedReceipt.result) ||
+                        savedReceipt.result.Length > 256 || created.Receipts.ContainsKey(command.sequence))
                         throw new ArgumentException("Invalid saved receipt.");
                     created.Receipts.Add(command.sequence, new Receipt
-                    { Command = command.Copy(), Result = saved_receipt.result });
+                    { Command = command.Copy(), Result = savedReceipt.result });
                 }
                 // All restored actors start disconnected and must call Connect to come back.
                 created.Connected = false;
@@ -322,12 +322,11 @@ namespace PelnoZa.Simulation
             if (restored.ownerAssigned && !restored.actors.ContainsKey(restored.Owner))
                 throw new ArgumentException("Missing saved owner.");
             SavedConstruction[] pieces = saved.world.pieces;
-            ConstructionSite site = ConstructionSite.Restore(PlotOwner, 5, 5,
+            restored.Site = ConstructionSite.Restore(PlotOwner, 5, 5,
                 pieces.Select(piece => ConstructionCatalog.Resolve(definitions, piece.definitionId)).ToArray(),
                 pieces.Select(piece => piece.id).ToArray(),
                 pieces.Select(piece => new BuildPose(piece.x, piece.z, piece.rotation, piece.y)).ToArray(),
                 saved.history, 0L, definitions);
-            restored.Site = site;
             if (saved.world.stored > 0)
             {
                 // The deposit goes through a temporary carrier because storage accepts stock only

@@ -219,7 +219,7 @@ namespace PelnoZa.Simulation
         {
             // Older saves start with an empty cart.
             if (version < 3) return new CartState("local.player", new[] { raw, planks });
-            if (cart == null || cart.lots == null || cart.lots.Length > 3) throw new ArgumentException("Missing saved cargo.");
+            if (cart == null || cart.lots == null || cart.lots.Length > CartState.SlotCapacity) throw new ArgumentException("Missing saved cargo.");
             var lots = new ResourceStack[cart.lots.Length];
             for (int i = 0; i < lots.Length; i++)
             {

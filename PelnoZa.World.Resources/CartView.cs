@@ -1,5 +1,7 @@
 namespace PelnoZa.World.Resources
 {
+    using System.Collections.Generic;
+    using System.Linq;
     using PelnoZa.Simulation;
     using UnityEngine;
 
@@ -10,9 +12,9 @@ namespace PelnoZa.World.Resources
     public sealed class CartView : ResourceTarget
     {
         public const float MaximumSlope = 25f;
+        private const float EmptyMass = 25f;
         public static readonly Vector3 InitialPosition = new Vector3(3.75f, 0.56f, -20f);
-        private readonly System.Collections.Generic.List<GameObject> cargoVisuals =
-            new System.Collections.Generic.List<GameObject>();
+        private readonly List<GameObject> cargoVisuals = new List<GameObject>();
         private WorldResourcePile rawPrefab;
         private WorldResourcePile plankPrefab;
         private Rigidbody body;
@@ -27,7 +29,7 @@ namespace PelnoZa.World.Resources
         /// <summary>
         /// Heavier loads tow slower: empty gives 0.75, a full 24000 g gives 0.55.
         /// </summary>
-        public float TowSpeedScale { get { return 0.75f - 0.2f * State.MassGrams / 24000f; } }
+        public float TowSpeedScale { get { return 0.75f - 0.2f * State.MassGrams / CartState.CapacityGrams; } }
         public string Status
         {
             get
@@ -50,9 +52,8 @@ namespace PelnoZa.World.Resources
             cart.plankPrefab = planks;
             cart.State = new CartState("local.player", new ResourceDefinition[] { raw.Resource, planks.Resource });
             cart.body = root.AddComponent<Rigidbody>();
-            // The slope constant doubles as the empty mass, 25; RefreshCargo adds cargo kilograms
-            // on top.
-            cart.body.mass = MaximumSlope;
+            // RefreshCargo adds cargo kilograms on top of the empty mass.
+            cart.body.mass = EmptyMass;
             cart.body.linearDamping = 0.10f;
             cart.body.angularDamping = 5f;
             cart.body.interpolation = RigidbodyInterpolation.Interpolate;
@@ -94,8 +95,8 @@ namespace PelnoZa.World.Resources
             Vector3 eye = actor.position + Vector3.up * 1.1f;
             // Layer mask 1 tests only the default layer.
             if (Physics.Linecast(eye, InteractionPosition,
-                out RaycastHit protection, 1, QueryTriggerInteraction.Ignore)
-                && !protection.transform.IsChildOf(transform))
+                out RaycastHit blocker, 1, QueryTriggerInteraction.Ignore)
+                && !blocker.transform.IsChildOf(transform))
             {
                 return CartResult.OutOfRange;
             }
@@ -145,7 +146,7 @@ namespace PelnoZa.World.Resources
                 prefab.PlacementHeight, 1, out Vector3 position) ||
                 Physics.CheckBox(position + Vector3.up * prefab.PlacementHeight * 0.5f,
                     new Vector3(prefab.PlacementRadius, prefab.PlacementHeight * 0.5f, prefab.PlacementRadius),
-                    Quaternion.identity, 4, QueryTriggerInteraction.Ignore))
+                    Quaternion.identity, Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore))
             {
                 return CartResult.DestinationFull;
             }
@@ -205,30 +206,29 @@ namespace PelnoZa.World.Resources
             // The hitch bar follows the hauler; turning is bounded and checks the cart volume for obstacles.
             Quaternion target = Quaternion.LookRotation(anchor.normalized, Vector3.up);
             // Turning is limited to 60 degrees per second.
-            Quaternion turnRate = Quaternion.RotateTowards(body.rotation, target, 60f * Time.fixedDeltaTime);
+            Quaternion turned = Quaternion.RotateTowards(body.rotation, target, 60f * Time.fixedDeltaTime);
             bool clear = true;
-            Collider[] obstacles = Physics.OverlapBox(body.position + turnRate * bounds.center,
-                bounds.size * 0.5f, turnRate, 5, QueryTriggerInteraction.Ignore);
+            Collider[] obstacles = Physics.OverlapBox(body.position + turned * bounds.center,
+                bounds.size * 0.5f, turned, 5, QueryTriggerInteraction.Ignore);
             foreach (Collider obstacle in obstacles)
             {
                 // Contacts pushing mostly upward with under 0.04 depth are ground contact and
                 // don't block the turn.
                 if (!obstacle.transform.IsChildOf(transform) && Physics.ComputePenetration(bounds, body.position,
-                    turnRate, obstacle, obstacle.transform.position, obstacle.transform.rotation,
+                    turned, obstacle, obstacle.transform.position, obstacle.transform.rotation,
                     out Vector3 direction, out float distance) && (direction.y <= 0.7f || distance >= 0.04f))
                 { clear = false; break; }
             }
-            if (clear) body.MoveRotation(turnRate);
+            if (clear) body.MoveRotation(turned);
         }
 
         private RaycastHit GroundAt(Vector3 point)
         {
             // Nearest hit that is not part of the cart itself; default (null collider) when none.
-            return System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(
-                System.Linq.Enumerable.Where(Physics.RaycastAll(point + Vector3.up * 1.3f,
-                    Vector3.down, 3f, 1, QueryTriggerInteraction.Ignore),
-                    hit => !hit.transform.IsChildOf(transform)),
-                hit => hit.distance));
+            return Physics.RaycastAll(point + Vector3.up * 1.3f, Vector3.down, 3f, 1, QueryTriggerInteraction.Ignore)
+                .Where(hit => !hit.transform.IsChildOf(transform))
+                .OrderBy(hit => hit.distance)
+                .FirstOrDefault();
         }
 
         private void SetBrakes(bool brakes)
@@ -272,7 +272,7 @@ namespace PelnoZa.World.Resources
                 Object.Destroy(visual);
                 cargoVisuals.Add(visual.gameObject);
             }
-            body.mass = MaximumSlope + State.MassGrams / 1000f;
+            body.mass = EmptyMass + State.MassGrams / 1000f;
         }
 
         public void RestoreState(CartState restored, Vector3 position, float yaw, Transform actor)

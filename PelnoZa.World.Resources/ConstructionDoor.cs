@@ -29,9 +29,9 @@ namespace PelnoZa.World.Resources
             {
                 // Six samples of the swing, 15 degrees apart, including the end pose but not the
                 // start.
-                Quaternion y = transform.rotation * Quaternion.Euler(0f, Mathf.Lerp(from, to, step / 6f), 0f);
-                foreach (Collider blocker in Physics.OverlapBox(hinge.position + y * leaf.localPosition,
-                    leaf.localScale * 0.5f - Vector3.one * .01f, y, ~0,
+                Quaternion swing = transform.rotation * Quaternion.Euler(0f, Mathf.Lerp(from, to, step / 6f), 0f);
+                foreach (Collider blocker in Physics.OverlapBox(hinge.position + swing * leaf.localPosition,
+                    leaf.localScale * 0.5f - Vector3.one * .01f, swing, Physics.AllLayers,
                     QueryTriggerInteraction.Ignore))
                 {
                     if (!blocker.transform.IsChildOf(transform)) return false;
